@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace BWLFriend;
+
+public partial class App : Application
+{
+}
