@@ -194,8 +194,8 @@ public partial class MainWindow : Window
             Title = $"Vyber složku hry {GameName}"
         };
 
-        // The manual choice replaces _gamePath even if verification then fails. InstallButton is
-        // not disabled in that case, so an earlier valid detection keeps it enabled.
+        // The manual choice replaces _gamePath even if verification then fails; a failed check
+        // disables InstallButton, so an earlier valid detection cannot install into it.
         if (dialog.ShowDialog() == true)
         {
             _gamePath = dialog.FolderName;
@@ -210,6 +210,7 @@ public partial class MainWindow : Window
             else
             {
                 SetStatus("resources.assets nenalezen!", false);
+                InstallButton.IsEnabled = false;
             }
         }
     }
