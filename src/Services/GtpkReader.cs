@@ -12,30 +12,30 @@ namespace BWLFriend.Services;
 public static class GtpkReader
 {
     private const string Passphrase = "BWLFriend GTPK patch";
-    private const int HeaderLength = 4;
+    private static ReadOnlySpan<byte> Header => "GTPK"u8;
     private const int IvLength = 16;
 
     public static bool IsGtpkFile(string path)
     {
         using var fs = File.OpenRead(path);
-        var header = new byte[HeaderLength];
-        return fs.ReadAtLeast(header, HeaderLength, throwOnEndOfStream: false) == HeaderLength
-            && "GTPK"u8.SequenceEqual(header);
+        var header = new byte[Header.Length];
+        return fs.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) == header.Length
+            && Header.SequenceEqual(header);
     }
 
     /// <summary>
     /// Decrypts the patch JSON. A file without the header throws <see cref="InvalidDataException"/>;
-    /// a damaged file or a wrong key throws a <see cref="CryptographicException"/>.
+    /// a damaged file or a wrong key throws as well (mostly <see cref="CryptographicException"/>).
     /// </summary>
     public static string ReadPatchData(string path)
     {
         var bytes = File.ReadAllBytes(path);
-        if (bytes.Length < HeaderLength || !"GTPK"u8.SequenceEqual(bytes.AsSpan(0, HeaderLength)))
+        if (!bytes.AsSpan().StartsWith(Header))
             throw new InvalidDataException("Soubor nemá GTPK hlavičku");
 
         using var aes = Aes.Create();
         aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(Passphrase));
-        var json = aes.DecryptCbc(bytes.AsSpan(HeaderLength + IvLength), bytes.AsSpan(HeaderLength, IvLength));
+        var json = aes.DecryptCbc(bytes.AsSpan(Header.Length + IvLength), bytes.AsSpan(Header.Length, IvLength));
         return Encoding.UTF8.GetString(json);
     }
 }
