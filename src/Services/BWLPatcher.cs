@@ -29,14 +29,14 @@ public class BWLPatcher
 
         // Backup + obnova ze source pokud existuje chybný backup
         var assetsBackup = assetsPath + ".bak";
-        // A backup counts as original only at this exact byte size; any other size is treated as
-        // already patched and replaced.
+        // A backup of another size is replaced only when the current file has this exact original
+        // size; otherwise the current file may be patched, so the backup is kept and restored.
         const long EXPECTED_ORIGINAL_SIZE = 56038196L;
         
         if (File.Exists(assetsBackup))
         {
             var backupSize = new FileInfo(assetsBackup).Length;
-            if (backupSize == EXPECTED_ORIGINAL_SIZE)
+            if (backupSize == EXPECTED_ORIGINAL_SIZE || new FileInfo(assetsPath).Length != EXPECTED_ORIGINAL_SIZE)
             {
                 Log("Obnovuji resources.assets ze zálohy...");
                 File.Copy(assetsBackup, assetsPath, overwrite: true);
@@ -46,8 +46,7 @@ public class BWLPatcher
                 Log($"Stará záloha má špatnou velikost ({backupSize:N0}), mažu...");
                 File.Delete(assetsBackup);
                 Log("Vytvářím novou zálohu resources.assets...");
-                // The new backup is taken from the current assets file, which may itself be
-                // patched at this point.
+                // The new backup is taken from the current assets file, which has the original size.
                 File.Copy(assetsPath, assetsBackup);
             }
         }

@@ -67,4 +67,18 @@ public class BWLPatcherTests : IDisposable
         Assert.Equal(new byte[] { 0x01, 0x00 }, assets[..2]);
         Assert.Equal(new byte[] { 0x11 }.Concat(new byte[15]), File.ReadAllBytes(_ressPath));
     }
+
+    [Fact]
+    public void Install_AgainKeepsAnOriginalBackupOfAnotherSize()
+    {
+        var assets = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+        File.WriteAllBytes(_assetsPath, assets);
+        var patch = JObject.Parse("""{ "tail_offset": 50, "tail_data": "C0FFEE" }""");
+        var patcher = new BWLPatcher();
+
+        patcher.Install(_gamePath, patch);
+        patcher.Install(_gamePath, patch);
+
+        Assert.Equal(assets, File.ReadAllBytes(_assetsPath + ".bak"));
+    }
 }
