@@ -122,7 +122,7 @@ public partial class MainWindow : Window
             var ressCount = (_patchData["ress_patches"] as JArray)?.Count ?? 0;
             var version = _patchData["version"]?.ToString() ?? "?";
             
-            TranslationInfoText.Text = $"Český překlad v{version} | Valdazo";
+            TranslationInfoText.Text = $"Český překlad v{version} | {Author}";
             Log($"Patchů: {assetsCount} (překlad+fonty) + {ressCount} (atlas)");
             Log("");
             
